@@ -79,7 +79,7 @@ namespace Socrates {
         }
 
         private IReference[] GetReferencedByCore() {
-            var res = Container?.GetChunkInfo(Quad, ID).References.ToArray();
+            IReference[] res = Container?.GetChunkInfo(Quad, ID).References.ToArray();
             // A chunk that is in no collection yields an empty array, never null.
             if (res == null) {
                 res = new IReference[] { };

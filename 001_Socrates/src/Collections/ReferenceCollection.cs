@@ -50,10 +50,10 @@ namespace Socrates.Collections
             if (item is IReferenceInternal)
             {
                 base.RemoveItem(index);
-                (item as IReferenceInternal).Container = null;
-                // Raised after Container is cleared; ChunkCollection's handler reads only the
-                // reference's Quad, ID and RefID.
+                // Raised before Container is cleared, because ChunkCollection's handler reads the
+                // owner through Container as well as the reference's Quad, ID and RefID.
                 Removed?.Invoke(item as IReferenceInternal);
+                (item as IReferenceInternal).Container = null;
             }
             else throw new Exception("IReference object is missing IReferenceInternal contract.");
         }

@@ -98,8 +98,12 @@ namespace Socrates.IO
 
         public void Write(Stream stream)
         {
-            using (var data = new DataStream(stream))
+            using (var data = new DataStream())
+            {
                 Write(data);
+                data.Position = 0;
+                data.CopyTo(stream);
+            }
         }
 
 

@@ -86,9 +86,9 @@ namespace Socrates.Virtualization {
             CollectionID = d.ReadUInt32();
             Unk1 = d.ReadInt32();
 
-            // The four raw characters pass through the Quad constructor, so lower-case bytes in
-            // the file come back upper-case when written.
-            this.TargetQuad = new Quad(new string(d.ReadChars(4)));
+            // The type is stored as a little-endian number, so its characters lie reversed; they
+            // pass through the Quad constructor, so lower-case bytes come back upper-case.
+            this.TargetQuad = new Quad(new string(d.ReadChars(4, true)));
             this.TargetID = d.ReadUInt32();
 
             return ret;
@@ -109,7 +109,7 @@ namespace Socrates.Virtualization {
             destination.Write(CollectionID);
             destination.Write(Unk1);
 
-            destination.Write(TargetQuad.ToCharArray());
+            destination.Write(TargetQuad.ToCharArray(), true);
             destination.Write(TargetID);
         }
     }

@@ -103,6 +103,78 @@ namespace Socrates.Virtualization {
         }
     }
 
+    /// <summary>
+    /// Represents a costume change event, which puts a material on a set of body parts.
+    /// </summary>
+    public sealed class AeCostumeChange : AeEntry {
+        /// <summary>
+        /// Forty-four bytes: the header, three integers and the material reference.
+        /// </summary>
+        public override int ByteLength => 44;
+
+        public override ActorEventType EventType => ActorEventType.CostumeChange;
+
+        public Int32 Unk1 { get; set; }
+
+        public Int32 Unk2 { get; set; }
+
+        public Int32 BodyPartSet { get; set; }
+
+        public Int32 CostumeID { get; set; }
+
+        /// <summary>
+        /// Nonzero when the costume is a custom material; kept as the 32-bit value read.
+        /// </summary>
+        public Int32 CustomMaterial { get; set; }
+
+        public UInt32 CollectionID { get; set; }
+
+        /// <summary>
+        /// Kept as read; its meaning is unknown.
+        /// </summary>
+        public Int32 Unk3 { get; set; }
+
+        /// <summary>
+        /// The quad of the material, usually MTRL.
+        /// </summary>
+        public Quad TargetQuad { get; set; }
+
+        public UInt32 TargetID { get; set; }
+
+        protected override bool Read(IO.DataStream d) {
+            if (d.Length != ByteLength) return false;
+
+            End = d.ReadInt32();
+            Unk1 = d.ReadInt32();
+            Unk2 = d.ReadInt32();
+            Begin = d.ReadInt32();
+            BodyPartSet = d.ReadInt32();
+            CostumeID = d.ReadInt32();
+            CustomMaterial = d.ReadInt32();
+            CollectionID = d.ReadUInt32();
+            Unk3 = d.ReadInt32();
+            // The type is stored as a little-endian number, so its characters lie reversed.
+            TargetQuad = (Quad)new string(d.ReadChars(4, true));
+            TargetID = d.ReadUInt32();
+
+            return true;
+        }
+
+        protected override void Write(IO.DataStream d) {
+            d.Write(End);
+            d.Write(Unk1);
+            d.Write(Unk2);
+            d.Write(Begin);
+            d.Write(BodyPartSet);
+            d.Write(CostumeID);
+            d.Write(CustomMaterial);
+            d.Write(CollectionID);
+            d.Write(Unk3);
+            d.Write(((string)TargetQuad).ToCharArray(), true);
+            d.Write(TargetID);
+        }
+    }
+
     public class AeEndPlacement : AeEntry {
         /// <summary>
         /// Sixteen bytes: Begin, Key, an Unk1 integer and Duration. There is no End field, so End

@@ -30,6 +30,10 @@ namespace Socrates.Virtualization {
 
                     break;
 
+                case ActorEventType.Stretch:
+                    item = new AeStretch();
+                    break;
+
                 case ActorEventType.Scale:
                     item = new AeScale();
                     break;

@@ -25,9 +25,9 @@ namespace Socrates.Virtualization {
             CollectionId = d.ReadUInt32();
             Unk = d.ReadUInt32();
 
-            // The characters go through the Quad conversion, so they are upper-cased and written
-            // back that way.
-            this.TargetQuad = (Quad)new string(d.ReadChars(4));
+            // The characters are stored reversed and go through the Quad conversion, so they are
+            // upper-cased and written back that way.
+            this.TargetQuad = (Quad)new string(d.ReadChars(4, true));
             this.TargetID = d.ReadUInt32();
 
             return true;
@@ -40,7 +40,7 @@ namespace Socrates.Virtualization {
             d.Write(CollectionId);
             d.Write(Unk);
 
-            d.Write(TargetQuad.ToCharArray());
+            d.Write(TargetQuad.ToCharArray(), true);
             d.Write(TargetID);
         }
     }

@@ -4,7 +4,6 @@
  * Unk1 set to 1.
  */
 using Socrates.Virtualization;
-using Socrates.Virtualization.Interfaces;
 using Socrates.IO;
 
 namespace Socrates.Virtualization

@@ -3,7 +3,6 @@
  * by all widths, then all heights. Each is a 32-bit value divided by 65536, so 0x00018000 reads as
  * 1.5.
  */
-using Socrates.Virtualization.Interfaces;
 using System;
 using System.Linq;
 using Socrates;

@@ -3,7 +3,6 @@
  * target type with a target ID that together name another chunk. The target defaults to "TDF "
  * with ID 0. Read fails on any other length.
  */
-using Socrates.Virtualization.Interfaces;
 using Socrates;
 using System.Windows;
 using Socrates.IO;

@@ -1,7 +1,6 @@
 /*
  * Thumbnail chunk that reads and writes exactly like an MBMP bitmap.
  */
-using Socrates.Virtualization.Interfaces;
 
 namespace Socrates.Virtualization
 {
