@@ -115,6 +115,13 @@ namespace Socrates.Collections
             Item_QuadOrIDChanging(item);
         }
 
+        protected override void ClearItems()
+        {
+            // Removes one at a time, so each chunk leaves the index and is released.
+            while (Count > 0)
+                RemoveItem(Count - 1);
+        }
+
         /// <summary>
         /// Subscribes to the chunk's reference events. Item_QuadOrIDChanging unsubscribes each
         /// time, so the handlers are attached only once at a time.

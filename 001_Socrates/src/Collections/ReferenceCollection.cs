@@ -58,6 +58,13 @@ namespace Socrates.Collections
             else throw new Exception("IReference object is missing IReferenceInternal contract.");
         }
 
+        protected override void ClearItems()
+        {
+            // Removes one at a time, so listeners see a Removed event for every reference.
+            while (Count > 0)
+                RemoveItem(Count - 1);
+        }
+
         protected override void SetItem(int index, IReference item)
         {
             if (item is IReferenceInternal)
