@@ -10,8 +10,6 @@ namespace Socrates.Tests
 {
     public class ActorEventTests
     {
-        static int Fx(double v) => (int)(v * 65536);
-
         /// <summary>An event as GGAE stores it: its type, then End, Unk1, Unk2, Begin and the rest.</summary>
         static byte[] Event(ActorEventType type, Action<BinaryWriter> rest) => TestFiles.Bytes(w =>
         {
@@ -26,7 +24,7 @@ namespace Socrates.Tests
                 TestFiles.Bytes(w =>
                 {
                     w.Write(0); w.Write(4); w.Write(7u); w.Write(1); w.Write(2);
-                    w.Write(Fx(1)); w.Write(Fx(2)); w.Write(Fx(-0.5));
+                    w.Write(TestFiles.Fx(1)); w.Write(TestFiles.Fx(2)); w.Write(TestFiles.Fx(-0.5));
                     w.Write((short)16384); w.Write((short)-8192); w.Write((short)0); w.Write((short)74);
                 }),
                 Event(ActorEventType.ActionChange, w => { w.Write(3u); w.Write(12u); }),
@@ -35,14 +33,14 @@ namespace Socrates.Tests
                     w.Write(1); w.Write(5); w.Write(1); w.Write(2u); w.Write(0x0BADF00D);
                     w.Write(Encoding.ASCII.GetBytes("LRTM")); w.Write(8u);
                 }),
-                Event(ActorEventType.Stretch, w => { w.Write(Fx(1.5)); w.Write(Fx(-0.5)); w.Write(Fx(2)); }),
-                Event(ActorEventType.Scale, w => w.Write(Fx(1.5))),
-                Event(ActorEventType.Translate, w => { w.Write(Fx(1)); w.Write(Fx(0)); w.Write(Fx(-1)); }),
+                Event(ActorEventType.Stretch, w => { w.Write(TestFiles.Fx(1.5)); w.Write(TestFiles.Fx(-0.5)); w.Write(TestFiles.Fx(2)); }),
+                Event(ActorEventType.Scale, w => w.Write(TestFiles.Fx(1.5))),
+                Event(ActorEventType.Translate, w => { w.Write(TestFiles.Fx(1)); w.Write(TestFiles.Fx(0)); w.Write(TestFiles.Fx(-1)); }),
                 Event(ActorEventType.FreezeFrame, w => w.Write(1)),
                 Event(ActorEventType.ActionUnk, w => w.Write(3)),
                 Event(ActorEventType.Rotation, w =>
                 {
-                    foreach (var v in new[] { 0, 1, 0, -1, 0, 0, 0, 0, 1 }) w.Write(Fx(v));
+                    foreach (var v in new[] { 0, 1, 0, -1, 0, 0, 0, 0, 1 }) w.Write(TestFiles.Fx(v));
                     w.Write(327680); w.Write(327680 * 2); w.Write(0);
                 }),
                 TestFiles.Bytes(w => { w.Write(0x0B); w.Write(40); w.Write(2u); w.Write(0); w.Write(1u); }),
@@ -84,7 +82,7 @@ namespace Socrates.Tests
                 Assert.Equal(0, e.Begin);
             }
             // The stretch event also has a 24-byte form without its last value.
-            var shortStretch = new AeStretch { Data = Event(ActorEventType.Stretch, w => { w.Write(Fx(1)); w.Write(Fx(2)); }).Skip(4).ToArray() };
+            var shortStretch = new AeStretch { Data = Event(ActorEventType.Stretch, w => { w.Write(TestFiles.Fx(1)); w.Write(TestFiles.Fx(2)); }).Skip(4).ToArray() };
             Assert.Equal((10, false, 2.0), (shortStretch.Begin, shortStretch.UsesUnk3, shortStretch.Stretch));
             Assert.Equal(24, shortStretch.Data.Length);
         }

@@ -22,6 +22,9 @@ namespace Socrates.Tests
             return stream.ToArray();
         }
 
+        /// <summary>A 16.16 fixed-point value as stored.</summary>
+        public static int Fx(double v) => (int)(v * 65536);
+
         /// <summary>A chunk type as stored: a little-endian number, so its characters reversed.</summary>
         public static void Tag(this BinaryWriter w, string tag) => w.Write(tag.Reverse().Select(c => (byte)c).ToArray());
 

@@ -14,8 +14,6 @@ namespace Socrates.Tests
     {
         const uint Magic = 0x03030001;
 
-        static int Fx(double v) => (int)(v * 65536);
-
         /// <summary>Parses the body and checks that writing gives the same bytes.</summary>
         static T Parse<T>(byte[] body) where T : VirtualChunk, new()
         {
@@ -35,7 +33,7 @@ namespace Socrates.Tests
 
         static byte[] ActrBody(int length = 44) => TestFiles.Bytes(w =>
         {
-            w.Write(Magic); w.Write(Fx(1.5)); w.Write(Fx(-2)); w.Write(Fx(0.25));
+            w.Write(Magic); w.Write(TestFiles.Fx(1.5)); w.Write(TestFiles.Fx(-2)); w.Write(TestFiles.Fx(0.25));
             w.Write(3u); w.Write(1); w.Write(9); w.Write(2u); w.Write(0x12345678);
             w.Write(Encoding.ASCII.GetBytes("LPMT")); w.Write(7u);
             w.Write(new byte[length - 44]);
@@ -156,7 +154,7 @@ namespace Socrates.Tests
         static byte[] BmdlBody(int triangleSlot, int extra = 0) => TestFiles.Bytes(w =>
         {
             w.Write(Magic); w.Write((ushort)1); w.Write((ushort)1); w.Write(new byte[40]);
-            w.Write(Fx(1)); w.Write(Fx(2)); w.Write(Fx(-3)); w.Write(Fx(0.5)); w.Write(Fx(0.25)); w.Write(new byte[12]);
+            w.Write(TestFiles.Fx(1)); w.Write(TestFiles.Fx(2)); w.Write(TestFiles.Fx(-3)); w.Write(TestFiles.Fx(0.5)); w.Write(TestFiles.Fx(0.25)); w.Write(new byte[12]);
             w.Write((ushort)0); w.Write((ushort)0); w.Write((ushort)0); w.Write(new byte[10]); w.Write(triangleSlot); w.Write(new byte[12]);
             w.Write(new byte[extra]);
         });
@@ -207,7 +205,7 @@ namespace Socrates.Tests
         {
             var tdf = Parse<TDF>(TestFiles.Bytes(w =>
             {
-                w.Write(Magic); w.Write(2); w.Write(9u); w.Write(Fx(1.5)); w.Write(Fx(2)); w.Write(Fx(3)); w.Write(Fx(0.5));
+                w.Write(Magic); w.Write(2); w.Write(9u); w.Write(TestFiles.Fx(1.5)); w.Write(TestFiles.Fx(2)); w.Write(TestFiles.Fx(3)); w.Write(TestFiles.Fx(0.5));
             }));
             Assert.Equal(9u, tdf.Unk1);
             Assert.Equal(new[] { (1.5f, 3f), (2f, 0.5f) }, tdf.Select(e => (e.Width, e.Height)));
