@@ -41,7 +41,7 @@ namespace Socrates.Tests
                 Event(ActorEventType.Rotation, w =>
                 {
                     foreach (var v in new[] { 0, 1, 0, -1, 0, 0, 0, 0, 1 }) w.Write(TestFiles.Fx(v));
-                    w.Write(327680); w.Write(327680 * 2); w.Write(0);
+                    w.Write(327680); w.Write(327680 * 2); w.Write(-327680);
                 }),
                 TestFiles.Bytes(w => { w.Write(0x0B); w.Write(40); w.Write(2u); w.Write(0); w.Write(1u); }),
                 Event((ActorEventType)9, w => w.Write(new byte[] { 1, 2, 3, 4, 5, 6 })));
@@ -65,7 +65,7 @@ namespace Socrates.Tests
             Assert.True(Assert.IsType<AeFreezeFrame>(ggae[6]).IsFrozen);
             Assert.Equal(3, Assert.IsType<AeActionUnk>(ggae[7]).Unk3);
             var matrix = Assert.IsType<AeRotation>(ggae[8]).Matrix;
-            Assert.Equal((1.0, -1.0, 1.0, 1.0, 2.0), (matrix.M12, matrix.M21, matrix.M33, matrix.OffsetX, matrix.OffsetY));
+            Assert.Equal((1.0, -1.0, 1.0, 1.0, 2.0, -1.0), (matrix.M12, matrix.M21, matrix.M33, matrix.OffsetX, matrix.OffsetY, matrix.OffsetZ));
             var end = Assert.IsType<AeEndPlacement>(ggae[9]);
             Assert.Equal((40, 2u, 1u), (end.Begin, end.Key, end.Duration));
             Assert.Equal((ActorEventType)9, ggae[10].EventType);

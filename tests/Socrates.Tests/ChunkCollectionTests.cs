@@ -83,6 +83,13 @@ namespace Socrates.Tests
             all.Remove(parent);
             Assert.Empty(child.ReferencedBy);
             Assert.False(all.Exists("SCEN", 9));
+
+            // Two chunks under one key can both be removed.
+            var other = all.Find<MTRL>(6);
+            child.ID = 6;
+            all.Remove(child);
+            all.Remove(other);
+            Assert.False(all.Exists("MTRL", 6));
         }
 
         [Fact]

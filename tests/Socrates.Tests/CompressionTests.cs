@@ -1,4 +1,6 @@
 using Socrates.Compression;
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -55,6 +57,40 @@ namespace Socrates.Tests
             var expected = Ascii("ABCABC").Concat(Enumerable.Repeat((byte)'C', 4694)).Concat(Ascii("ABCAB"));
             Assert.Equal(expected, Compressor.Decompress(packed));
             Assert.Throws<InvalidDataException>(() => Compressor.Decompress(early));
+        }
+
+        [Fact]
+        public void Kcd2PackingReadsBackTheSame()
+        {
+            var random = new Random(3);
+            byte[] Noise(int count) { var b = new byte[count]; random.NextBytes(b); return b; }
+            // Bytes in which no three in a row repeat, so they stay one literal run.
+            var unique = new List<byte> { 0, 0 };
+            var triples = new HashSet<int>();
+            while (unique.Count < 13000)
+            {
+                var b = (byte)random.Next(256);
+                if (triples.Add(unique[unique.Count - 2] << 16 | unique[unique.Count - 1] << 8 | b))
+                    unique.Add(b);
+            }
+            var block = Noise(100);
+            var text = Ascii(string.Concat(Enumerable.Repeat("The quick brown fox jumps over the lazy dog. ", 5)) + "Done!");
+            // Repeats at offsets in each class (200, 900 and over 4672 back), and literals last.
+            var classes = new[] { block, Noise(100), block, Noise(700), block, Noise(5000), block, Ascii("xyz") }.SelectMany(b => b).ToArray();
+            // A literal run longer than one count can hold, and a repeat longer than one match
+            // can copy.
+            var longLiterals = Ascii("baaaa").Concat(unique).Concat(new byte[100]).ToArray();
+            var longRepeat = Ascii("aaaa").Concat(new byte[17000]).ToArray();
+
+            foreach (var data in new[] { text, classes, longLiterals, longRepeat, new byte[0] })
+            {
+                var packed = Kcd2Compressor.Compress(data);
+                Assert.Equal(CompressionType.Kcd2, Compressor.GetCompressionType(packed));
+                Assert.Equal(data, Compressor.Decompress(packed));
+            }
+            // Input whose packed tokens would not fit in its own size comes back as it is.
+            foreach (var data in new[] { Ascii("abcabcabc"), Ascii("abcdefghijkl") })
+                Assert.Same(data, Kcd2Compressor.Compress(data));
         }
 
         [Fact]

@@ -38,13 +38,15 @@ namespace Socrates.Tests
             using (var d = new DataStream())
             {
                 d.Write("Ωmega", Encoding.Unicode);
+                d.Write("Ωmega", Encoding.UTF8);
                 d.Write("abc", Encoding.GetEncoding(1252));
-                Assert.Equal(2 + 10 + 1 + 3, d.Length);
+                Assert.Equal(2 + 10 + 2 + 6 + 1 + 3, d.Length);
                 d.Position = 0;
                 Assert.Equal("Ωmega", d.ReadString(Encoding.Unicode));
+                Assert.Equal("Ωmega", d.ReadString(Encoding.UTF8));
                 Assert.Equal("abc", d.ReadString(Encoding.GetEncoding(1252)));
                 Assert.Throws<ArgumentException>(() => d.Write(new string('a', 256), Encoding.GetEncoding(1252)));
-                Assert.Equal(16, d.Length);
+                Assert.Equal(24, d.Length);
             }
         }
     }

@@ -148,7 +148,10 @@ namespace Socrates.Collections
             foreach (IReferenceInternal r in item.References)
                 OnReferenceRemovedFromChunk(r);
 
+            // Only the chunk the entry points at clears it: another chunk may have taken the key
+            // since, and that chunk's removal may already have dropped the entry.
             var info = GetChunkInfo(item.Quad, item.ID);
+            if (info?.Target != item) return;
             info.Target = null;
 
             ValidateChunkInfo(item.Quad, item.ID);

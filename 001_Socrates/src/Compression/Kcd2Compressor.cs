@@ -215,13 +215,14 @@ namespace Socrates.Compression
 
         /// <summary>
         /// Walks input one position at a time, counting pending literal bytes in length until a
-        /// repeat is chosen, then writes the literal run followed by the match. The buffer is the
-        /// size of the input; whenever bitPos would reach its end, the method returns the input
-        /// array itself, unchanged and without a header.
+        /// repeat is chosen, then writes the literal run followed by the match. The output may take
+        /// as many bytes as the input; whenever bitPos would reach that, the method returns the
+        /// input array itself, unchanged and without a header. The buffer has room past that for
+        /// the header, the four-byte ORs and the end marker.
         /// </summary>
         public static unsafe byte[] Compress(byte[] input)
         {
-            var output = new byte[input.Length];
+            var output = new byte[Math.Max(input.Length, 9) + 5];
 
             int i = 0;
             // Byte index of the next output field, starting after the nine header bytes; bitsAvl
@@ -241,9 +242,10 @@ namespace Socrates.Compression
                     //See where we are
                     int segment = *((int*)segPtr) + bitPos;
 
-                    // Tries every earlier position; a longer match replaces the current best,
-                    // while an equal one keeps the earlier, more distant j.
-                    for (int j = 0; j < i; j++)
+                    // Tries every earlier position that the far class's 20-bit offset reaches; a
+                    // longer match replaces the current best, while an equal one keeps the
+                    // earlier, more distant j.
+                    for (int j = Math.Max(0, i - 0x101240); j < i; j++)
                     {
                         if (input[j] == input[i])
                         {
@@ -252,17 +254,18 @@ namespace Socrates.Compression
                             {
                                 // k % (i − j) binds before the addition, so the source wraps with
                                 // period i − j and a match may run into the bytes it produces, as
-                                // the decoder's overlapping copy allows.
-                                if ((i + k >= input.Length) || input[j + k % (i - j)] != input[i + k])
+                                // the decoder's overlapping copy allows. A match stops at 8192
+                                // bytes, so its count stays within what the decoder reads.
+                                if ((i + k >= input.Length) || k == 0x2000 || input[j + k % (i - j)] != input[i + k])
                                 {
                                     break;
                                 }
                                 k++;
                             }
                             // Matches of two bytes or fewer are never used, and a three-byte match
-                            // is skipped once the best offset so far is in the far class.
+                            // is skipped when its offset is in the far class.
                             if (
-                                ((offset >= 0x1241) || (k <= 2)) &&
+                                ((i - j >= 0x1241) || (k <= 2)) &&
                                 (k <= 3)
                             )
                                 continue;
@@ -270,56 +273,8 @@ namespace Socrates.Compression
                             // written before the match takes over length.
                             if (offset == -1)
                             {
-                                if (length > 0)
-                                    for (int n = 0; ; n++)
-                                    {
-                                        // Searches for n where u = length − 1 − (2^n − 1) falls
-                                        // below 2^n − 1; for example, length 4 gives n 2, u 0 and
-                                        // value 0b011.
-                                        int bits = (1 << n) - 1;
-                                        if ((length - 1 - bits) < bits)
-                                        {
-                                            int u = length - 1 - bits;
-                                            int value = bits | (u << (n + 1));
-                                            *((int*)(segPtr + bitPos)) |= (value << bitsAvl);
-                                            // Adds 2n + 1 bits of prefix code plus one zero bit
-                                            // for the literal flag, which is already zero in the
-                                            // buffer.
-                                            bitsAvl = (byte)(bitsAvl + n * 2 + 2);
-                                            int v = bitsAvl % 8;
-                                            // A nonzero v means the flag ended mid-byte; bits of
-                                            // input[i] are placed around the whole literal bytes
-                                            // copied after moving to the next byte.
-                                            if (v != 0)
-                                            {
-                                                int chr = input[i];
-                                                int one = chr & (((1 << v) - 1) << (8 - v));
-                                                int sec = chr & (((1 << (8 - v)) - 1) << v);
-                                                *((int*)(segPtr + bitPos)) |= (one << bitsAvl);
-                                                bitsAvl += 4;
-                                                while (bitsAvl >= 8)
-                                                {
-                                                    // Running out of room returns the uncompressed
-                                                    // input.
-                                                    if (++bitPos >= output.Length)
-                                                        return input;
-                                                    bitsAvl -= 8;
-                                                }
-                                                for (int l = 0; l < length - 1; l++)
-                                                    segPtr[bitPos++] = input[i - (length - l)];
-                                                *((int*)(segPtr + bitPos)) |= sec;
-                                            }
-                                            else
-                                            {
-                                                // Aligned case: the length bytes just before i are
-                                                // copied as whole bytes.
-                                                for (int l = 0; l < length; l++)
-                                                    segPtr[bitPos++] = input[i - (length - l)];
-                                            }
-                                            length = 0;
-                                            break;
-                                        }
-                                    }
+                                if (length > 0 && !WriteLiterals(segPtr))
+                                    return input;
                             }
                             // After the flush length is 0, so the first accepted match always
                             // becomes the best.
@@ -330,11 +285,14 @@ namespace Socrates.Compression
                             }
                         }
                     }
-                    // No usable match here, so the byte becomes one more pending literal.
+                    // No usable match here, so the byte becomes one more pending literal. A run
+                    // is written once it holds 8191 bytes, the longest count the decoder reads.
                     if (offset == -1)
                     {
                         length++;
                         i++;
+                        if (length == 0x1FFF && !WriteLiterals(segPtr))
+                            return input;
                     }
                     else
                     {
@@ -353,9 +311,9 @@ namespace Socrates.Compression
                         for (int j = 0; ; j++)
                         {
                             int bits = (1 << j) - 1;
-                            if ((length - 1 - bits) < bits)
+                            if ((length - bits) <= bits)
                             {
-                                int u = length - 1 - bits;
+                                int u = length - bits;
                                 int value = bits | (u << (j + 1));
                                 *((int*)(segPtr + bitPos)) |= (value << bitsAvl);
                                 // Covers the prefix code only; the class bits follow directly, so
@@ -363,7 +321,7 @@ namespace Socrates.Compression
                                 bitsAvl = (byte)(bitsAvl + j * 2 + 1);
                                 while (bitsAvl >= 8)
                                 {
-                                    if (++bitPos >= output.Length)
+                                    if (++bitPos >= input.Length)
                                         return input;
                                     bitsAvl -= 8;
                                 }
@@ -409,14 +367,83 @@ namespace Socrates.Compression
                     // four-byte OR.
                     while (bitsAvl >= 8)
                     {
-                        if (++bitPos >= output.Length)
+                        if (++bitPos >= input.Length)
                             return input;
                         bitsAvl -= 8;
                     }
                 }
+
+                // Literals still pending at the end of the input are written too.
+                if (length > 0 && !WriteLiterals(segPtr))
+                    return input;
+
+                // Writes the pending run of length literal bytes that ends just before input[i];
+                // false when it does not fit. The pinned pointer is handed in, since a local
+                // function cannot capture it.
+                bool WriteLiterals(byte* segPtr)
+                {
+                    for (int n = 0; ; n++)
+                    {
+                        // Searches for n where u = length − 1 − (2^n − 1) is at most 2^n − 1; for
+                        // example, length 4 gives n 2, u 0 and value 0b011.
+                        int bits = (1 << n) - 1;
+                        if ((length - 1 - bits) <= bits)
+                        {
+                            int u = length - 1 - bits;
+                            int value = bits | (u << (n + 1));
+                            *((int*)(segPtr + bitPos)) |= (value << bitsAvl);
+                            // Adds 2n + 1 bits of prefix code plus one zero bit for the literal
+                            // flag, which is already zero in the buffer.
+                            bitsAvl = (byte)(bitsAvl + n * 2 + 2);
+                            while (bitsAvl >= 8)
+                            {
+                                if (++bitPos >= input.Length)
+                                    return false;
+                                bitsAvl -= 8;
+                            }
+                            if (bitPos + length >= input.Length)
+                                return false;
+                            int v = bitsAvl % 8;
+                            // A nonzero v means the flag ended mid-byte; the last literal,
+                            // input[i − 1], is split around the other literal bytes: its low 8 − v
+                            // bits fill this byte, and its high v bits start the byte after them,
+                            // where the next token goes on at bit v.
+                            if (v != 0)
+                            {
+                                int chr = input[i - 1];
+                                int one = chr & ((1 << (8 - v)) - 1);
+                                int sec = chr >> (8 - v);
+                                *((int*)(segPtr + bitPos)) |= (one << bitsAvl);
+                                bitsAvl += (byte)(8 - v);
+                                while (bitsAvl >= 8)
+                                {
+                                    // Running out of room returns the uncompressed
+                                    // input.
+                                    if (++bitPos >= input.Length)
+                                        return false;
+                                    bitsAvl -= 8;
+                                }
+                                for (int l = 0; l < length - 1; l++)
+                                    segPtr[bitPos++] = input[i - (length - l)];
+                                *((int*)(segPtr + bitPos)) |= sec;
+                                bitsAvl = (byte)v;
+                            }
+                            else
+                            {
+                                // Aligned case: the length bytes just before i are
+                                // copied as whole bytes.
+                                for (int l = 0; l < length; l++)
+                                    segPtr[bitPos++] = input[i - (length - l)];
+                            }
+                            length = 0;
+                            return true;
+                        }
+                    }
+                }
             }
 
-            // Sized to bitPos + 5, so the five 0xFF bytes set below start at index bitPos.
+            // Sized to bitPos + 5: the byte at bitPos, which may still hold the end of the last
+            // token, and four more.
             var trunc = new byte[bitPos + 5];
             Buffer.BlockCopy(output, 0, trunc, 0, trunc.Length);
 
@@ -426,24 +453,25 @@ namespace Socrates.Compression
             trunc[2] = 0x44;
             trunc[3] = 0x32;
 
-            //And the length
-            var length_hex = BitConverter.GetBytes(trunc.Length);
+            //And the unpacked length
+            var length_hex = BitConverter.GetBytes(input.Length);
 
             // BitConverter uses machine byte order; on a little-endian host this stores
-            // trunc.Length most significant byte first in bytes 4–7, the order Decompress reads
+            // input.Length most significant byte first in bytes 4–7, the order Decompress reads
             // them in.
             trunc[7] = length_hex[0];
             trunc[6] = length_hex[1];
             trunc[5] = length_hex[2];
             trunc[4] = length_hex[3];
 
-            // Forty one-bits give the decoder at least 24 ones wherever the last token left
-            // bitsAvl, which ends its loop.
+            // The bits after the last token and the four bytes after it are set to ones, which
+            // gives the decoder at least 24 ones wherever the last token left bitsAvl and ends
+            // its loop.
             trunc[trunc.Length - 1] = 0xFF;
             trunc[trunc.Length - 2] = 0xFF;
             trunc[trunc.Length - 3] = 0xFF;
             trunc[trunc.Length - 4] = 0xFF;
-            trunc[trunc.Length - 5] = 0xFF;
+            trunc[trunc.Length - 5] |= (byte)(0xFF << bitsAvl);
 
             //And return the output
             return trunc;

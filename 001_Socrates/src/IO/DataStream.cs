@@ -227,9 +227,9 @@ namespace Socrates.IO
 
 
         /// <summary>
-        /// The prefix counts characters: one byte for single-byte encodings and a 16-bit value
-        /// otherwise, which is then doubled into a byte count; e.g. prefix 4 with a two-byte
-        /// encoding reads 8 bytes.
+        /// The prefix counts characters: one byte for single-byte encodings and an unsigned 16-bit
+        /// value otherwise, after which bytes are decoded until that many characters are read;
+        /// e.g. prefix 4 with a two-byte encoding reads 8 bytes.
         /// </summary>
         public string ReadString(Encoding encoding)
         {
@@ -242,8 +242,15 @@ namespace Socrates.IO
             }
             else
             {
-                length = ReadInt16();
-                bytes = new byte[length * 2];
+                length = ReadUInt16();
+                // A character may take more bytes than another (UTF-8), so the bytes are decoded
+                // one at a time; a surrogate pair may yield two characters at once.
+                var decoder = encoding.GetDecoder();
+                var chars = new char[length + 1];
+                int read = 0;
+                while (read < length && Position < Length)
+                    read += decoder.GetChars(new[] { ReadByte() }, 0, 1, chars, read);
+                return new string(chars, 0, read);
             }
             memStream.Read(bytes, 0, bytes.Length);
             return encoding.GetString(bytes, 0, bytes.Length);

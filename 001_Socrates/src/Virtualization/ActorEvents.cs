@@ -336,9 +336,9 @@ namespace Socrates.Virtualization {
             matrix.M31 = matrixVals[6];
             matrix.M32 = matrixVals[7];
             matrix.M33 = matrixVals[8];
-            matrix.OffsetX = d.ReadUInt32() / TRANSLATION_RESCALE;
-            matrix.OffsetY = d.ReadUInt32() / TRANSLATION_RESCALE;
-            matrix.OffsetZ = d.ReadUInt32() / TRANSLATION_RESCALE;
+            matrix.OffsetX = d.ReadInt32() / TRANSLATION_RESCALE;
+            matrix.OffsetY = d.ReadInt32() / TRANSLATION_RESCALE;
+            matrix.OffsetZ = d.ReadInt32() / TRANSLATION_RESCALE;
 
             this.Matrix = matrix;
 
