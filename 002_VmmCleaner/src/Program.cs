@@ -17,6 +17,8 @@ namespace VmmCleaner
 					"VmmCleaner.DLLs." + new AssemblyName(e.Name).Name + ".dll";
 
 				using (var resourceAssembly = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)) {
+					// Anything not embedded is left to the runtime.
+					if (resourceAssembly == null) return null;
 					byte[] assemblyData = new byte[resourceAssembly.Length];
 					resourceAssembly.Read(assemblyData, 0, assemblyData.Length);
 					return Assembly.Load(assemblyData);
