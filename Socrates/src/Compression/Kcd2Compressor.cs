@@ -2,7 +2,7 @@
  * Unpacks and packs a bit-level LZ format in which every token starts with a variable-length
  * count, followed by either a literal-run flag or a back-reference class with its offset.
  * Decompress reads a nine-byte header whose bytes 4–7 give the output size big-endian. It then
- * walks the bit stream with a byte index plus a bit offset (bitsAvl), re-reading four bytes
+ * walks the bit stream with a byte index plus a bit offset (bitOffset), re-reading four bytes
  * through ReadInt32 after every field. Compress looks back through earlier input for repeats and
  * ORs the same kinds of fields into a zeroed buffer. It finishes with the header and a run of 0xFF
  * bytes that Decompress treats as the end.
@@ -37,7 +37,7 @@ namespace Socrates.Compression
             var output = new byte[segmentLength];
             
             //These will be our pointers
-            fixed (byte* inputPtr = input, segPtr = output)
+            fixed (byte* inputPtr = input, outputPtr = output)
             {
                 //This will be our pointer to the input stream
                 int inputIndex = 9;
@@ -47,18 +47,18 @@ namespace Socrates.Compression
 
                 // Holds the next stream bits with the current field at bit 0; it is re-read after
                 // each field rather than shifted further, so a 24-bit field always fits.
-                int ptrOffs;
+                int nextBits;
                 // Bit offset inside input[inputIndex], kept at 0–7 by moving whole bytes into
                 // inputIndex after each field.
-                int bitsAvl = 0;
+                int bitOffset = 0;
 
                 while (inputIndex < input.Length)
                 {
                     //32-bit shifted value at input
-                    ptrOffs = ReadInt32(inputPtr, input.Length, inputIndex) >> bitsAvl;
+                    nextBits = ReadInt32(inputPtr, input.Length, inputIndex) >> bitOffset;
 
                     //if EOF block, break
-                    if ((ptrOffs & EOF) == EOF)
+                    if ((nextBits & EOF) == EOF)
                     {
                         break;
                     }
@@ -66,132 +66,130 @@ namespace Socrates.Compression
                     // The count is a prefix code: n one-bits, a zero, then n extra bits, decoding
                     // to 2^n − 1 plus the extra bits. For example, bits 1,0,1 give 1 + 1 = 2 in
                     // three bits, while a leading 0 gives 0 in one bit.
-                    int _length = 0;
-                    int _disp;
+                    int length = 0;
+                    int offset;
                     int prefix = 1;
                     while (true)
                     {
                         // bits has prefix ones; when they are not all set, the zero at bit prefix
                         // − 1 ends the run of ones.
                         int bits = (1 << prefix) - 1;
-                        if ((ptrOffs & bits) != bits)
+                        if ((nextBits & bits) != bits)
                         {
-                            // _length is already 2^(prefix−1) − 1 here, so it acts both as the
+                            // length is already 2^(prefix−1) − 1 here, so it acts both as the
                             // base and as the mask for the prefix − 1 extra bits.
-                            _length += ptrOffs >> prefix & _length;
+                            length += nextBits >> prefix & length;
                             // Consumes prefix − 1 ones, the zero and prefix − 1 extra bits.
-                            bitsAvl += prefix + prefix - 1;
+                            bitOffset += prefix + prefix - 1;
                             break;
                         }
-                        _length = bits;
+                        length = bits;
                         prefix++;
                     }
 
-                    // Folds whole bytes into inputIndex so bitsAvl stays below 8 and the next
+                    // Folds whole bytes into inputIndex so bitOffset stays below 8 and the next
                     // four-byte read still covers a 24-bit field.
-                    if (bitsAvl >= 8)
-                        while (bitsAvl >= 8)
-                        {
-                            inputIndex++;
-                            bitsAvl -= 8;
-                        }
+                    while (bitOffset >= 8)
+                    {
+                        inputIndex++;
+                        bitOffset -= 8;
+                    }
 
-                    ptrOffs = ReadInt32(inputPtr, input.Length, inputIndex) >> bitsAvl;
+                    nextBits = ReadInt32(inputPtr, input.Length, inputIndex) >> bitOffset;
 
                     // Classes are tested from the longest all-ones pattern down, so 1111 must come
                     // before 111, 11 and 1. The biases make the classes cover offsets 1–64,
                     // 65–576, 577–4672 and 4673 upward without overlap; for example, class 01 with
                     // field 4 gives offset 5. Only the far class adds 3 to the count; the others
                     // add 2.
-                    if ((ptrOffs & 0xF) == 0xF)
+                    if ((nextBits & 0xF) == 0xF)
                     {
-                        _length += 3;
-                        _disp = ((ptrOffs >> 4) & 0xFFFFF) + 0x1000 + 0x200 + 0x40 + 0x01;
-                        bitsAvl += 24;
+                        length += 3;
+                        offset = ((nextBits >> 4) & 0xFFFFF) + 0x1000 + 0x200 + 0x40 + 0x01;
+                        bitOffset += 24;
                     }
-                    else if ((ptrOffs & 7) == 7)
+                    else if ((nextBits & 7) == 7)
                     {
-                        _length += 2;
-                        _disp = ((ptrOffs >> 4) & 0xFFF) + 0x200 + 0x40 + 0x01;
-                        bitsAvl += 16;
+                        length += 2;
+                        offset = ((nextBits >> 4) & 0xFFF) + 0x200 + 0x40 + 0x01;
+                        bitOffset += 16;
                     }
-                    else if ((ptrOffs & 3) == 3)
+                    else if ((nextBits & 3) == 3)
                     {
-                        _length += 2;
-                        _disp = ((ptrOffs >> 3) & 0x1FF) + 0x40 + 0x01;
-                        bitsAvl += 12;
+                        length += 2;
+                        offset = ((nextBits >> 3) & 0x1FF) + 0x40 + 0x01;
+                        bitOffset += 12;
                     }
-                    else if ((ptrOffs & 1) == 1)
+                    else if ((nextBits & 1) == 1)
                     {
-                        _length += 2;
-                        _disp = ((ptrOffs >> 2) & 0x3F) + 0x01;
-                        bitsAvl += 8;
+                        length += 2;
+                        offset = ((nextBits >> 2) & 0x3F) + 0x01;
+                        bitOffset += 8;
                     }
                     else
                     {
                         // A single zero bit marks a literal run; -1 keeps it apart from match
                         // offsets, which are at least 1.
-                        _disp = -1;
-                        bitsAvl++;
+                        offset = -1;
+                        bitOffset++;
                     }
 
-                    if (bitsAvl >= 8)
-                        while (bitsAvl >= 8)
-                        {
-                            inputIndex++;
-                            bitsAvl -= 8;
-                        }
+                    while (bitOffset >= 8)
+                    {
+                        inputIndex++;
+                        bitOffset -= 8;
+                    }
 
                     // Re-read so the literal bytes and any split byte are taken relative to the
                     // new bit offset.
-                    ptrOffs = ReadInt32(inputPtr, input.Length, inputIndex) >> bitsAvl;
-                    if (_disp == -1)
+                    nextBits = ReadInt32(inputPtr, input.Length, inputIndex) >> bitOffset;
+                    if (offset == -1)
                     {
                         // On a byte boundary the run is count + 1 raw bytes copied straight from
                         // the input, and the next token starts at the following byte.
-                        if (bitsAvl == 0)
+                        if (bitOffset == 0)
                         {
-                            _length++;
-                            if (_length > output.Length - currentByte || _length > input.Length - inputIndex)
+                            length++;
+                            if (length > output.Length - currentByte || length > input.Length - inputIndex)
                                 throw new InvalidDataException("Compressed data is corrupt.");
-                            for (int i = 0; i < _length; i++)
-                                (segPtr + currentByte)[i] = inputPtr[inputIndex++];
+                            for (int i = 0; i < length; i++)
+                                (outputPtr + currentByte)[i] = inputPtr[inputIndex++];
                         }
                         else
                         {
                             // Off a byte boundary the run still yields count + 1 bytes, but the
-                            // last is split. With bitsAvl 3, its low five bits are the unused top
+                            // last is split. With bitOffset 3, its low five bits are the unused top
                             // bits of the current byte, and its high three bits are the low bits
                             // of the byte after the whole-byte copy.
-                            int bitsLeft = bitsAvl % 8;
-                            int curByte = ptrOffs & ((1 << (8 - bitsLeft)) - 1);
+                            int bitsLeft = bitOffset % 8;
+                            int curByte = nextBits & ((1 << (8 - bitsLeft)) - 1);
                             inputIndex++;
-                            if (_length + 1 > output.Length - currentByte || _length + 1 > input.Length - inputIndex)
+                            if (length + 1 > output.Length - currentByte || length + 1 > input.Length - inputIndex)
                                 throw new InvalidDataException("Compressed data is corrupt.");
-                            for (int i = 0; i < _length; i++)
-                                (segPtr + currentByte)[i] = inputPtr[inputIndex++];
+                            for (int i = 0; i < length; i++)
+                                (outputPtr + currentByte)[i] = inputPtr[inputIndex++];
                             // inputIndex stays on the byte that supplied these high bits and
-                            // bitsAvl is unchanged, so the next token begins right after them.
+                            // bitOffset is unchanged, so the next token begins right after them.
                             curByte |= (inputPtr[inputIndex] & ((1 << bitsLeft) - 1)) << (8 - bitsLeft);
-                            (segPtr + currentByte)[_length] = (byte)curByte;
-                            _length++;
+                            (outputPtr + currentByte)[length] = (byte)curByte;
+                            length++;
                         }
                     } 
                     else
                     {
-                        // _disp may be smaller than _length; the byte-by-byte copy then re-reads
+                        // offset may be smaller than length; the byte-by-byte copy then re-reads
                         // bytes it has just written, so offset 1 with count 5 repeats the previous
                         // byte five times.
-                        if (_disp > currentByte || _length > output.Length - currentByte)
+                        if (offset > currentByte || length > output.Length - currentByte)
                             throw new InvalidDataException("Compressed data is corrupt.");
 
                         //copy to output
-                        for (int i = 0; i < _length; i++)
-                            (segPtr + currentByte)[i] = *(segPtr + currentByte + i - _disp);
+                        for (int i = 0; i < length; i++)
+                            (outputPtr + currentByte)[i] = *(outputPtr + currentByte + i - offset);
                     }
 
-                    // The split-literal branch has already counted its extra byte in _length.
-                    currentByte += _length;
+                    // The split-literal branch has already counted its extra byte in length.
+                    currentByte += length;
                 }
             }
 
@@ -216,7 +214,7 @@ namespace Socrates.Compression
         /// <summary>
         /// Walks input one position at a time, counting pending literal bytes in length until a
         /// repeat is chosen, then writes the literal run followed by the match. The output may take
-        /// as many bytes as the input; whenever bitPos would reach that, the method returns the
+        /// as many bytes as the input; whenever bytePos would reach that, the method returns the
         /// input array itself, unchanged and without a header. The buffer has room past that for
         /// the header, the four-byte ORs and the end marker.
         /// </summary>
@@ -225,23 +223,20 @@ namespace Socrates.Compression
             var output = new byte[Math.Max(input.Length, 9) + 5];
 
             int i = 0;
-            // Byte index of the next output field, starting after the nine header bytes; bitsAvl
+            // Byte index of the next output field, starting after the nine header bytes; bitOffset
             // is the bit offset inside that byte.
-            int bitPos = 9;
+            int bytePos = 9;
             // Pending literal count while offset is -1; the best match length once a match has
             // been picked.
             int length = 0;
             int offset = -1;
 
-            byte bitsAvl = 0;
+            byte bitOffset = 0;
             //This will be our pointer
-            fixed (byte* segPtr = output)
+            fixed (byte* outputPtr = output)
             {
                 while (i < input.Length)
                 {
-                    //See where we are
-                    int segment = *((int*)segPtr) + bitPos;
-
                     // Tries every earlier position that the far class's 20-bit offset reaches; a
                     // longer match replaces the current best, while an equal one keeps the
                     // earlier, more distant j.
@@ -273,7 +268,7 @@ namespace Socrates.Compression
                             // written before the match takes over length.
                             if (offset == -1)
                             {
-                                if (length > 0 && !WriteLiterals(segPtr))
+                                if (length > 0 && !WriteLiterals(outputPtr))
                                     return input;
                             }
                             // After the flush length is 0, so the first accepted match always
@@ -291,7 +286,7 @@ namespace Socrates.Compression
                     {
                         length++;
                         i++;
-                        if (length == 0x1FFF && !WriteLiterals(segPtr))
+                        if (length == 0x1FFF && !WriteLiterals(outputPtr))
                             return input;
                     }
                     else
@@ -315,15 +310,15 @@ namespace Socrates.Compression
                             {
                                 int u = length - bits;
                                 int value = bits | (u << (j + 1));
-                                *((int*)(segPtr + bitPos)) |= (value << bitsAvl);
+                                *((int*)(outputPtr + bytePos)) |= (value << bitOffset);
                                 // Covers the prefix code only; the class bits follow directly, so
                                 // this adds one bit fewer than the literal path.
-                                bitsAvl = (byte)(bitsAvl + j * 2 + 1);
-                                while (bitsAvl >= 8)
+                                bitOffset = (byte)(bitOffset + j * 2 + 1);
+                                while (bitOffset >= 8)
                                 {
-                                    if (++bitPos >= input.Length)
+                                    if (++bytePos >= input.Length)
                                         return input;
-                                    bitsAvl -= 8;
+                                    bitOffset -= 8;
                                 }
                                 // Patterns and biases follow the decoder: 1111 with offset −
                                 // 0x1241 from bit 4, 0111 with offset − 0x241 from bit 4, 011 with
@@ -332,27 +327,27 @@ namespace Socrates.Compression
                                 // zero, since every field is ORed in.
                                 if (offset >= 0x1241)
                                 {
-                                    *((int*)(segPtr + bitPos)) |= 0xF << bitsAvl;
-                                    *((int*)(segPtr + bitPos)) |= (offset - 0x1241) << (bitsAvl + 4);
-                                    bitsAvl += 24;
+                                    *((int*)(outputPtr + bytePos)) |= 0xF << bitOffset;
+                                    *((int*)(outputPtr + bytePos)) |= (offset - 0x1241) << (bitOffset + 4);
+                                    bitOffset += 24;
                                 }
                                 else if (offset >= 0x241)
                                 {
-                                    *((int*)(segPtr + bitPos)) |= 0x7 << bitsAvl;
-                                    *((int*)(segPtr + bitPos)) |= (offset - 0x241) << (bitsAvl + 4);
-                                    bitsAvl += 16;
+                                    *((int*)(outputPtr + bytePos)) |= 0x7 << bitOffset;
+                                    *((int*)(outputPtr + bytePos)) |= (offset - 0x241) << (bitOffset + 4);
+                                    bitOffset += 16;
                                 }
                                 else if (offset >= 0x41)
                                 {
-                                    *((int*)(segPtr + bitPos)) |= 0x3 << bitsAvl;
-                                    *((int*)(segPtr + bitPos)) |= (offset - 0x41) << (bitsAvl + 3);
-                                    bitsAvl += 12;
+                                    *((int*)(outputPtr + bytePos)) |= 0x3 << bitOffset;
+                                    *((int*)(outputPtr + bytePos)) |= (offset - 0x41) << (bitOffset + 3);
+                                    bitOffset += 12;
                                 }
                                 else
                                 {
-                                    *((int*)(segPtr + bitPos)) |= 0x1 << bitsAvl;
-                                    *((int*)(segPtr + bitPos)) |= (offset - 0x01) << (bitsAvl + 2);
-                                    bitsAvl += 8;
+                                    *((int*)(outputPtr + bytePos)) |= 0x1 << bitOffset;
+                                    *((int*)(outputPtr + bytePos)) |= (offset - 0x01) << (bitOffset + 2);
+                                    bitOffset += 8;
                                 }
 
                                 // Returns to collecting literals for the next position.
@@ -363,24 +358,24 @@ namespace Socrates.Compression
                         }
                     }
 
-                    // Moves whole bytes into bitPos so bitsAvl stays below 8 for the next
+                    // Moves whole bytes into bytePos so bitOffset stays below 8 for the next
                     // four-byte OR.
-                    while (bitsAvl >= 8)
+                    while (bitOffset >= 8)
                     {
-                        if (++bitPos >= input.Length)
+                        if (++bytePos >= input.Length)
                             return input;
-                        bitsAvl -= 8;
+                        bitOffset -= 8;
                     }
                 }
 
                 // Literals still pending at the end of the input are written too.
-                if (length > 0 && !WriteLiterals(segPtr))
+                if (length > 0 && !WriteLiterals(outputPtr))
                     return input;
 
                 // Writes the pending run of length literal bytes that ends just before input[i];
                 // false when it does not fit. The pinned pointer is handed in, since a local
                 // function cannot capture it.
-                bool WriteLiterals(byte* segPtr)
+                bool WriteLiterals(byte* outputPtr)
                 {
                     for (int n = 0; ; n++)
                     {
@@ -391,49 +386,49 @@ namespace Socrates.Compression
                         {
                             int u = length - 1 - bits;
                             int value = bits | (u << (n + 1));
-                            *((int*)(segPtr + bitPos)) |= (value << bitsAvl);
+                            *((int*)(outputPtr + bytePos)) |= (value << bitOffset);
                             // Adds 2n + 1 bits of prefix code plus one zero bit for the literal
                             // flag, which is already zero in the buffer.
-                            bitsAvl = (byte)(bitsAvl + n * 2 + 2);
-                            while (bitsAvl >= 8)
+                            bitOffset = (byte)(bitOffset + n * 2 + 2);
+                            while (bitOffset >= 8)
                             {
-                                if (++bitPos >= input.Length)
+                                if (++bytePos >= input.Length)
                                     return false;
-                                bitsAvl -= 8;
+                                bitOffset -= 8;
                             }
-                            if (bitPos + length >= input.Length)
+                            if (bytePos + length >= input.Length)
                                 return false;
-                            int v = bitsAvl % 8;
+                            int v = bitOffset % 8;
                             // A nonzero v means the flag ended mid-byte; the last literal,
                             // input[i − 1], is split around the other literal bytes: its low 8 − v
                             // bits fill this byte, and its high v bits start the byte after them,
                             // where the next token goes on at bit v.
                             if (v != 0)
                             {
-                                int chr = input[i - 1];
-                                int one = chr & ((1 << (8 - v)) - 1);
-                                int sec = chr >> (8 - v);
-                                *((int*)(segPtr + bitPos)) |= (one << bitsAvl);
-                                bitsAvl += (byte)(8 - v);
-                                while (bitsAvl >= 8)
+                                int last = input[i - 1];
+                                int low = last & ((1 << (8 - v)) - 1);
+                                int high = last >> (8 - v);
+                                *((int*)(outputPtr + bytePos)) |= (low << bitOffset);
+                                bitOffset += (byte)(8 - v);
+                                while (bitOffset >= 8)
                                 {
                                     // Running out of room returns the uncompressed
                                     // input.
-                                    if (++bitPos >= input.Length)
+                                    if (++bytePos >= input.Length)
                                         return false;
-                                    bitsAvl -= 8;
+                                    bitOffset -= 8;
                                 }
                                 for (int l = 0; l < length - 1; l++)
-                                    segPtr[bitPos++] = input[i - (length - l)];
-                                *((int*)(segPtr + bitPos)) |= sec;
-                                bitsAvl = (byte)v;
+                                    outputPtr[bytePos++] = input[i - (length - l)];
+                                *((int*)(outputPtr + bytePos)) |= high;
+                                bitOffset = (byte)v;
                             }
                             else
                             {
                                 // Aligned case: the length bytes just before i are
                                 // copied as whole bytes.
                                 for (int l = 0; l < length; l++)
-                                    segPtr[bitPos++] = input[i - (length - l)];
+                                    outputPtr[bytePos++] = input[i - (length - l)];
                             }
                             length = 0;
                             return true;
@@ -442,9 +437,9 @@ namespace Socrates.Compression
                 }
             }
 
-            // Sized to bitPos + 5: the byte at bitPos, which may still hold the end of the last
+            // Sized to bytePos + 5: the byte at bytePos, which may still hold the end of the last
             // token, and four more.
-            var trunc = new byte[bitPos + 5];
+            var trunc = new byte[bytePos + 5];
             Buffer.BlockCopy(output, 0, trunc, 0, trunc.Length);
 
             //Write the header
@@ -454,24 +449,24 @@ namespace Socrates.Compression
             trunc[3] = 0x32;
 
             //And the unpacked length
-            var length_hex = BitConverter.GetBytes(input.Length);
+            var lengthBytes = BitConverter.GetBytes(input.Length);
 
             // BitConverter uses machine byte order; on a little-endian host this stores
             // input.Length most significant byte first in bytes 4–7, the order Decompress reads
             // them in.
-            trunc[7] = length_hex[0];
-            trunc[6] = length_hex[1];
-            trunc[5] = length_hex[2];
-            trunc[4] = length_hex[3];
+            trunc[7] = lengthBytes[0];
+            trunc[6] = lengthBytes[1];
+            trunc[5] = lengthBytes[2];
+            trunc[4] = lengthBytes[3];
 
             // The bits after the last token and the four bytes after it are set to ones, which
-            // gives the decoder at least 24 ones wherever the last token left bitsAvl and ends
+            // gives the decoder at least 24 ones wherever the last token left bitOffset and ends
             // its loop.
             trunc[trunc.Length - 1] = 0xFF;
             trunc[trunc.Length - 2] = 0xFF;
             trunc[trunc.Length - 3] = 0xFF;
             trunc[trunc.Length - 4] = 0xFF;
-            trunc[trunc.Length - 5] |= (byte)(0xFF << bitsAvl);
+            trunc[trunc.Length - 5] |= (byte)(0xFF << bitOffset);
 
             //And return the output
             return trunc;

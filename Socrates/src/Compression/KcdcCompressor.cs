@@ -26,7 +26,7 @@ namespace Socrates.Compression
             var output = new byte[segmentLength];
 
             //These will be our pointers
-            fixed (byte* inputPtr = input, segPtr = output)
+            fixed (byte* inputPtr = input, outputPtr = output)
             {
                 //This will be our pointer to the input stream
                 int inputIndex = 9;
@@ -34,74 +34,73 @@ namespace Socrates.Compression
                 //And this our pointer to the output
                 int currentByte = 0;
 
-                int ptrOffs;
-                int bitsAvl = 0;
+                int nextBits;
+                int bitOffset = 0;
 
                 while (inputIndex < input.Length)
                 {
                     //32-bit shifted value at input
-                    ptrOffs = ReadInt32(inputPtr, input.Length, inputIndex) >> bitsAvl;
+                    nextBits = ReadInt32(inputPtr, input.Length, inputIndex) >> bitOffset;
 
                     //if EOF block, break
-                    if ((ptrOffs & EOF) == EOF)
+                    if ((nextBits & EOF) == EOF)
                     {
                         break;
                     }
 
                     // Match classes start from a count of 2, or 3 for the far class; a literal is
                     // always exactly one byte.
-                    int _length;
-                    int _disp;
-                    if ((ptrOffs & 0xF) == 0xF)
+                    int length;
+                    int offset;
+                    if ((nextBits & 0xF) == 0xF)
                     {
-                        _length = 3;
-                        _disp = ((ptrOffs >> 4) & 0xFFFFF) + 0x1000 + 0x200 + 0x40 + 0x01;
-                        bitsAvl += 24;
+                        length = 3;
+                        offset = ((nextBits >> 4) & 0xFFFFF) + 0x1000 + 0x200 + 0x40 + 0x01;
+                        bitOffset += 24;
                     }
-                    else if ((ptrOffs & 7) == 7)
+                    else if ((nextBits & 7) == 7)
                     {
-                        _length = 2;
-                        _disp = ((ptrOffs >> 4) & 0xFFF) + 0x200 + 0x40 + 0x01;
-                        bitsAvl += 16;
+                        length = 2;
+                        offset = ((nextBits >> 4) & 0xFFF) + 0x200 + 0x40 + 0x01;
+                        bitOffset += 16;
                     }
-                    else if ((ptrOffs & 3) == 3)
+                    else if ((nextBits & 3) == 3)
                     {
-                        _length = 2;
-                        _disp = ((ptrOffs >> 3) & 0x1FF) + 0x40 + 0x01;
-                        bitsAvl += 12;
+                        length = 2;
+                        offset = ((nextBits >> 3) & 0x1FF) + 0x40 + 0x01;
+                        bitOffset += 12;
                     }
-                    else if ((ptrOffs & 1) == 1)
+                    else if ((nextBits & 1) == 1)
                     {
-                        _length = 2;
-                        _disp = ((ptrOffs >> 2) & 0x3F) + 0x01;
-                        bitsAvl += 8;
+                        length = 2;
+                        offset = ((nextBits >> 2) & 0x3F) + 0x01;
+                        bitOffset += 8;
                     }
                     else
                     {
-                        _length = 1;
-                        _disp = -1;
-                        bitsAvl++;
+                        length = 1;
+                        offset = -1;
+                        bitOffset++;
                     }
 
-                    if (bitsAvl >= 8)
-                        while (bitsAvl >= 8)
-                        {
-                            inputIndex++;
-                            bitsAvl -= 8;
-                        }
+                    while (bitOffset >= 8)
+                    {
+                        inputIndex++;
+                        bitOffset -= 8;
+                    }
 
                     // Re-read after the class so the literal byte or count code starts at bit 0.
-                    ptrOffs = ReadInt32(inputPtr, input.Length, inputIndex) >> bitsAvl;
+                    nextBits = ReadInt32(inputPtr, input.Length, inputIndex) >> bitOffset;
 
                     //if less than 0, this is raw data
-                    if (_disp == -1)
+                    if (offset == -1)
                     {
                         // Literals need no alignment: the byte is the next eight bits wherever
                         // they fall.
                         if (currentByte >= output.Length)
                             throw new InvalidDataException("Compressed data is corrupt.");
-                        segPtr[currentByte++] = (byte)(ptrOffs & 0xFF);
-                        bitsAvl += 8;
+                        outputPtr[currentByte++] = (byte)(nextBits & 0xFF);
+                        bitOffset += 8;
                     }
                     else
                     {
@@ -111,10 +110,10 @@ namespace Socrates.Compression
                         while (true)
                         {
                             int bits = (1 << prefix_bits) - 1;
-                            if ((ptrOffs & bits) != bits)
+                            if ((nextBits & bits) != bits)
                             {
-                                _length += prefix + (ptrOffs >> prefix_bits & prefix);
-                                bitsAvl += prefix_bits + prefix_bits - 1;
+                                length += prefix + (nextBits >> prefix_bits & prefix);
+                                bitOffset += prefix_bits + prefix_bits - 1;
                                 break;
                             }
                             prefix = bits;
@@ -123,23 +122,22 @@ namespace Socrates.Compression
 
                         // With offset 5 and count 7, the copy overlaps its own output, repeating
                         // the last five bytes and then the first two of them again.
-                        if (_disp > currentByte || _length > output.Length - currentByte)
+                        if (offset > currentByte || length > output.Length - currentByte)
                             throw new InvalidDataException("Compressed data is corrupt.");
 
                         //copy to output
-                        for (int i = 0; i < _length; i++)
-                            (segPtr + currentByte)[i] = *(segPtr + currentByte + i - _disp);
-                        currentByte += _length;
+                        for (int i = 0; i < length; i++)
+                            (outputPtr + currentByte)[i] = *(outputPtr + currentByte + i - offset);
+                        currentByte += length;
                     }
 
-                    // Consumed bits are folded into inputIndex after each token, keeping bitsAvl
+                    // Consumed bits are folded into inputIndex after each token, keeping bitOffset
                     // at 0–7.
-                    if (bitsAvl >= 8)
-                        while (bitsAvl >= 8)
-                        {
-                            inputIndex++;
-                            bitsAvl -= 8;
-                        }
+                    while (bitOffset >= 8)
+                    {
+                        inputIndex++;
+                        bitOffset -= 8;
+                    }
                 }
             }
 
