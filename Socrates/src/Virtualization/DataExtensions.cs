@@ -16,7 +16,7 @@ namespace Socrates.Virtualization
 			var magicNum = d.ReadUInt32();
 			// Only two magic values are accepted. Anything else throws InvalidDataException
 			// instead of returning false, so the exception escapes a chunk's Read.
-			if (magicNum != 50528257u && magicNum != 84213761u)
+			if (magicNum != (uint)MagicNumber.Default && magicNum != (uint)MagicNumber.Japanese)
 				throw new System.IO.InvalidDataException();
 			return (MagicNumber)magicNum;
 		}
