@@ -28,8 +28,6 @@ namespace Socrates.Virtualization {
             Unks = new List<int>();
         }
 
-        #region Virtual Chunk Stuff
-
         protected override bool Read(IO.DataStream d) {
             if (d.Length < 48) return false;
 
@@ -98,11 +96,9 @@ namespace Socrates.Virtualization {
 
                 d.Write(new byte[10]);
                 // Unks is not consulted here; each triangle's integer slot is written as 1.
-                d.Write((int)1);
+                d.Write(1);
                 d.Write(new byte[12]);
             }
         }
-
-        #endregion
     }
 }

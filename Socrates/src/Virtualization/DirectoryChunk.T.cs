@@ -27,11 +27,6 @@ namespace Socrates.Virtualization
         /// </summary>
         protected virtual uint DirectoryMarker { get; } = 0x14;
 
-        #region NonSerializedData
-        [NonSerialized] private object _syncRoot;
-        #endregion
-
-        #region RequiredImplementation
         /// <summary>
         /// Defines method of reading a child chunk.
         /// </summary>
@@ -146,6 +141,5 @@ namespace Socrates.Virtualization
             d.Write(0xffffffff);
             d.Write(this.DirectoryMarker);
         }
-        #endregion
     }
 }
