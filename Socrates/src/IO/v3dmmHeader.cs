@@ -114,13 +114,11 @@ namespace Socrates.IO
         /// </summary>
         private void Write(DataStream d)
         {
-            long beg = d.Position;
-
             d.Write("v3dmm".ToCharArray());
             d.Write((byte)0x01);
             d.Write((uint)Expansions.Count);
 
-            using (var tocStream = new BinaryWriter(new MemoryStream()))
+            using (var payloadStream = new BinaryWriter(new MemoryStream()))
             {
                 foreach (var exp in Expansions)
                 {
@@ -129,7 +127,7 @@ namespace Socrates.IO
                         // Data carries four bytes beyond the declared length, so 14 bytes of Data
                         // are written as length 10.
                         d.Write((uint)(exp.Data.Length - 4));
-                        tocStream.Write(exp.Data);
+                        payloadStream.Write(exp.Data);
                     }
                     else
                         d.Write(0);
@@ -140,7 +138,7 @@ namespace Socrates.IO
                     d.Write(exp.Name.ToCharArray());
                 }
 
-                d.Write((tocStream.BaseStream as MemoryStream).ToArray());
+                d.Write((payloadStream.BaseStream as MemoryStream).ToArray());
             }
         }
     }

@@ -38,7 +38,7 @@ namespace Socrates.Virtualization
         /// Code 0x06; no member holds 0x03 or 0x09, so casting those values gives an unnamed
         /// ActorEventType.
         /// </summary>
-        flagafds = 0x06,
+        Unknown06 = 0x06,
 
         /// <summary>
         /// Identifies a translation event
