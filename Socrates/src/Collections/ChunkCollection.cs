@@ -50,7 +50,7 @@ namespace Socrates.Collections
                 // References are rebuilt as new Reference objects, because each one belongs to a
                 // single ReferenceCollection.
                 foreach (var q in c.References.Select(r => new Reference(r.Quad, r.ID, r.RefID)))
-                    (c2.References as IList<IReference>).Add(q);
+                    c2.References.Add(q);
                 c2.String = c.String;
                 c2.CompressionType = c.CompressionType;
                 // Data is copied last; for a typed chunk, setting Data parses the bytes into its

@@ -203,7 +203,7 @@ namespace Socrates.IO
                     chunk.References.Sort();
 
                     offsets[i] = (uint)area.Position;
-                    area.Write(((string)chunk.Quad).ToCharArray(), true);
+                    area.Write(chunk.Quad.ToCharArray(), true);
                     area.Write(chunk.ID);
                     area.Write(positions[i]);
                     area.Write(((uint)data[i].Length << 8) | flags);
@@ -212,7 +212,7 @@ namespace Socrates.IO
 
                     foreach (var reference in chunk.References)
                     {
-                        area.Write(((string)reference.Quad).ToCharArray(), true);
+                        area.Write(reference.Quad.ToCharArray(), true);
                         area.Write(reference.ID);
                         area.Write(reference.RefID);
                     }
@@ -257,7 +257,7 @@ namespace Socrates.IO
 
             d.Position = start;
             d.Write(SIGNATURE.ToCharArray());
-            d.Write(((string)creator).ToCharArray(), true);
+            d.Write(creator.ToCharArray(), true);
             d.Write(version);
             d.Write(oldestVersion);
             d.Write(magicNumber);

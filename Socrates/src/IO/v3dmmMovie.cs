@@ -162,9 +162,9 @@ namespace Socrates.IO
                     uint length = (uint)Expansions[i].ZipData.Length;
                     if (length > 0)
                     {
-                        d.Write((ushort)SECT_BEG);
+                        d.Write(SECT_BEG);
                         d.Write(Expansions[i].ZipData);
-                        d.Write((ushort)SECT_END);
+                        d.Write(SECT_END);
                     }
                 }
             }

@@ -154,7 +154,7 @@ namespace Socrates.Virtualization {
             CollectionID = d.ReadUInt32();
             Unk3 = d.ReadInt32();
             // The type is stored as a little-endian number, so its characters lie reversed.
-            TargetQuad = (Quad)new string(d.ReadChars(4, true));
+            TargetQuad = new string(d.ReadChars(4, true));
             TargetID = d.ReadUInt32();
 
             return true;
@@ -170,7 +170,7 @@ namespace Socrates.Virtualization {
             d.Write(CustomMaterial);
             d.Write(CollectionID);
             d.Write(Unk3);
-            d.Write(((string)TargetQuad).ToCharArray(), true);
+            d.Write(TargetQuad.ToCharArray(), true);
             d.Write(TargetID);
         }
     }

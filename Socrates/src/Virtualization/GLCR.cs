@@ -41,7 +41,7 @@ namespace Socrates.Virtualization
 			var entryCount = d.ReadUInt32();
 			if (entryCount != 256 && entryCount != 236) return false;
 
-			IsPartial = entryCount == 256 ? false : true;
+			IsPartial = entryCount != 256;
 
 			Items = new Color[256];
 			int pos = 0;

@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Socrates.IO;
-using System.IO;
 
 namespace Socrates.Virtualization
 {
@@ -56,7 +55,7 @@ namespace Socrates.Virtualization
 				d.Position = 20 + stringOff;
 				// A string is a one-byte length followed by that many Windows-1252 bytes, so it
 				// holds at most 255 bytes.
-				item.String = Encoding.GetEncoding(1252).GetString(d.ReadBytes((int)d.ReadByte()));
+				item.String = Encoding.GetEncoding(1252).GetString(d.ReadBytes(d.ReadByte()));
 
 				Items.Add(item);
 			}
@@ -70,33 +69,30 @@ namespace Socrates.Virtualization
 			d.Length = 20;
 			d.Position = 20;
 
-			using (BinaryWriter str_writer = new BinaryWriter(new MemoryStream(), Encoding.GetEncoding(1252)))
+			uint[] offList = new uint[Items.Count];
+			uint indexOff;
+
+			for (int i = 0; i < Items.Count; i++)
 			{
-				uint[] offList = new uint[Items.Count];
-				uint indexOff;
-
-				for (int i = 0; i < Items.Count; i++)
-				{
-					offList[i] = (uint)(d.Position - 20);
-					d.Write(Items[i].String ?? "", Encoding.GetEncoding(1252));
-				}
-
-				// The index starts right after the last string.
-				indexOff = (uint)(d.Length - 20);
-
-				for (int i = 0; i < Items.Count; i++)
-				{
-					d.Write(offList[i]);
-					d.Write(Items[i].Data, 0, (int)IndexEntryLength - 4);
-				}
-
-				d.Position = 0;
-				d.Write(MagicNumber);
-				d.Write((uint)IndexEntryLength);
-				d.Write((uint)Items.Count);
-				d.Write(indexOff);
-				d.Write(uint.MaxValue);
+				offList[i] = (uint)(d.Position - 20);
+				d.Write(Items[i].String ?? "", Encoding.GetEncoding(1252));
 			}
+
+			// The index starts right after the last string.
+			indexOff = (uint)(d.Length - 20);
+
+			for (int i = 0; i < Items.Count; i++)
+			{
+				d.Write(offList[i]);
+				d.Write(Items[i].Data, 0, (int)IndexEntryLength - 4);
+			}
+
+			d.Position = 0;
+			d.Write(MagicNumber);
+			d.Write(IndexEntryLength);
+			d.Write((uint)Items.Count);
+			d.Write(indexOff);
+			d.Write(uint.MaxValue);
 		}
 	}
 }

@@ -50,8 +50,8 @@ namespace Socrates.Virtualization
 		{
 			// The four characters are stored in reverse order, so both the getter and the setter
 			// reverse them.
-			get { return (Quad)new string(GetBytes(5).Select(b => (char)b).Reverse().ToArray()); }
-			set { SetBytes(((string)value).ToCharArray().Select(c => (byte)c).Reverse().ToArray(), 5); }
+			get { return new string(GetBytes(5).Select(b => (char)b).Reverse().ToArray()); }
+			set { SetBytes(value.ToCharArray().Select(c => (byte)c).Reverse().ToArray(), 5); }
 		}
 
 		uint IGSTActorEntry.TargetID

@@ -27,7 +27,7 @@ namespace Socrates.Virtualization {
 
             // The characters are stored reversed and go through the Quad conversion, so they are
             // upper-cased and written back that way.
-            this.TargetQuad = (Quad)new string(d.ReadChars(4, true));
+            this.TargetQuad = new string(d.ReadChars(4, true));
             this.TargetID = d.ReadUInt32();
 
             return true;

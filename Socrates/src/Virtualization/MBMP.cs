@@ -108,7 +108,7 @@ namespace Socrates.Virtualization
 
 						// Seek forward.
 						p += notEqualCount;
-						rowBytes += (uint)notEqualCount + 2;
+						rowBytes += notEqualCount + 2;
 					}
 
 					rowCounts[i / Width] = (short)rowBytes;

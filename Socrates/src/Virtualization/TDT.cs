@@ -22,7 +22,7 @@ namespace Socrates.Virtualization
         public TDT(uint sourceId) : this("TDF ", sourceId) { }
         public TDT(string sourceQuad, uint sourceId)
         {
-            TargetQuad = (Quad)sourceQuad;
+            TargetQuad = sourceQuad;
             TargetID = sourceId;
         }
 
@@ -38,7 +38,7 @@ namespace Socrates.Virtualization
 			Unk3 = d.ReadInt32();
 			// The target type is read as four characters and converted to a Quad; Write emits its
 			// characters back at the same position.
-			TargetQuad = (Quad)new string(d.ReadChars(4, true));
+			TargetQuad = new string(d.ReadChars(4, true));
 			TargetID = d.ReadUInt32();
 
 			return true;
@@ -50,7 +50,7 @@ namespace Socrates.Virtualization
 			d.Write(Unk1);
 			d.Write(Unk2);
 			d.Write(Unk3);
-			d.Write(((string)TargetQuad).ToCharArray(), true, false);
+			d.Write(TargetQuad.ToCharArray(), true, false);
 			d.Write(TargetID);
 		}
 	}

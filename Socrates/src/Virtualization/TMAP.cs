@@ -53,12 +53,12 @@ namespace Socrates.Virtualization
         {
             if (d.Length < 20) return false;
             MagicNumber = d.ReadMagicNumber();
-            Width = (int)d.ReadInt16();
+            Width = d.ReadInt16();
             if (!d.Magic<int>(d.ReadInt16(), 0x203, 3)) return false;
             // appears to be unused
             _Reserved1 = d.ReadInt32();
             // The width is stored twice, and a body whose two copies differ is rejected.
-            if (Width != (int)d.ReadInt16()) return false;
+            if (Width != d.ReadInt16()) return false;
             Height = d.ReadInt16();
             // appears to be unused
             _Reserved2 = d.ReadInt32();

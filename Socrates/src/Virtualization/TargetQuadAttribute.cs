@@ -11,7 +11,7 @@ namespace Socrates.Virtualization
     {
         public TargetQuadAttribute(string quad)
         {
-            Quad = (Quad)quad;
+            Quad = quad;
         }
 
         public Quad Quad { get; }
