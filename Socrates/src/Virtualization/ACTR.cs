@@ -66,8 +66,6 @@ namespace Socrates.Virtualization {
         }
 
         protected override bool Read(IO.DataStream d) {
-            bool ret = true;
-
             // Any other length is rejected before a single field is touched, which leaves the
             // object as it was.
             if (d.Length != 44) return false;
@@ -91,7 +89,7 @@ namespace Socrates.Virtualization {
             this.TargetQuad = new Quad(new string(d.ReadChars(4, true)));
             this.TargetID = d.ReadUInt32();
 
-            return ret;
+            return true;
         }
 
         protected override void Write(IO.DataStream destination) {

@@ -19,7 +19,7 @@ namespace Socrates.Virtualization
 	{
 		Color[] Items;
 		public bool IsPartial { get; set; }
-		public int Count { get { return ((ICollection<Color>)Items).Count; } }
+		public int Count { get { return Items.Length; } }
 		public bool IsReadOnly { get { return Items.IsReadOnly; } }
 		public Color this[int index] { get { return Items[index]; } set { Items[index] = value; } }
 		
