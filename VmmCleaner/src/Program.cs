@@ -16,11 +16,11 @@ namespace VmmCleaner
 				string resourceName =
 					"VmmCleaner.DLLs." + new AssemblyName(e.Name).Name + ".dll";
 
-				using (var resourceAssembly = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)) {
+				using (var resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)) {
 					// Anything not embedded is left to the runtime.
-					if (resourceAssembly == null) return null;
-					byte[] assemblyData = new byte[resourceAssembly.Length];
-					resourceAssembly.Read(assemblyData, 0, assemblyData.Length);
+					if (resourceStream == null) return null;
+					byte[] assemblyData = new byte[resourceStream.Length];
+					resourceStream.Read(assemblyData, 0, assemblyData.Length);
 					return Assembly.Load(assemblyData);
 				}
 			};

@@ -40,8 +40,8 @@ namespace VmmCleaner
 
 					// Costume changes in an actor's action events point at materials, so they
 					// count as uses too.
-					foreach (var gga in actr.References.GetAll<GGAE>())
-						foreach (var change in gga.OfType<AeCostumeChange>())
+					foreach (var ggae in actr.References.GetAll<GGAE>())
+						foreach (var change in ggae.OfType<AeCostumeChange>())
 						{
 							if (!references["MTRL"].ContainsKey(change.TargetID))
 								references["MTRL"].Add(change.TargetID, 0);
@@ -81,7 +81,7 @@ namespace VmmCleaner
 
 						using (var archive = ZipFile.Read(new MemoryStream(currentExpansion.ZipData)))
 						{
-							bool anyValidFiles = false;
+							bool anyChunkUsed = false;
 
 							// Only top-level chunks (ReferencedBy is empty) in .3CN, .3TH and .CHK
 							// entries are matched against the uses.
@@ -89,11 +89,11 @@ namespace VmmCleaner
 								using (var stream = new DataStream(entry.OpenReader()))
 								foreach (var chunk in new CollectionFile(stream).Where(c => c.ReferencedBy.Length == 0))
 									if (references.ContainsKey(chunk.Quad) && references[chunk.Quad].ContainsKey(chunk.ID))
-										anyValidFiles = true;
+										anyChunkUsed = true;
 
 							// An expansion is removed only when none of its chunks matches a
 							// counted use.
-							if (!anyValidFiles)
+							if (!anyChunkUsed)
 							{
 								if (output != null)
 									output.WriteLine(string.Format("Removing expansion: {0}", movie.Expansions[i].Name));

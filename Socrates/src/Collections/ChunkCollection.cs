@@ -186,10 +186,10 @@ namespace Socrates.Collections
 
             // Matches on the owning chunk's current key and RefID, and removes the last matching
             // record, because the same source may point at the same target more than once.
-            var lastOrDefault = info.References.FindLastIndex(r =>
+            var index = info.References.FindLastIndex(r =>
                 (string)r.Quad == (string)reference.Container.Owner.Quad && r.ID == reference.Container.Owner.ID && r.RefID == reference.RefID);
 
-            info.References.RemoveAt(lastOrDefault);
+            info.References.RemoveAt(index);
 
             ValidateChunkInfo(reference.Quad, reference.ID);
         }

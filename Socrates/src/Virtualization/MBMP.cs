@@ -59,12 +59,12 @@ namespace Socrates.Virtualization
 				// Compress the pixel data.
 				for (uint i = 0; i < Height * Width; i += (uint)Width)
 				{
-					uint p; int temp = 0;
+					uint p; int skipped = 0;
 					// Skip past transparency at the beginning of the row data.
-					for (p = i; temp < Width && Pixels[p] == targetColor; p++, temp++) ;
+					for (p = i; skipped < Width && Pixels[p] == targetColor; p++, skipped++) ;
 
 					// A row of only zeros gets length 0 and no bytes at all.
-					if (temp >= Width) // Consider this row blank.
+					if (skipped >= Width) // Consider this row blank.
 					{
 						rowCounts[i / Width] = 0;
 						continue;
@@ -181,14 +181,14 @@ namespace Socrates.Virtualization
 				uint readLength = 0;
 				while (readLength < rows[r])
 				{
-					int rlen = d.ReadByte();
+					int skip = d.ReadByte();
 					// Any non-zero skip marks the image as using transparency, so Write compresses
 					// it the same way.
-					if (rlen > 0) UsesTransparency = true;
+					if (skip > 0) UsesTransparency = true;
 					int len = d.ReadByte();
-					if (rlen < 0 || len < 0)
+					if (skip < 0 || len < 0)
 						return false;
-					written_x += rlen;
+					written_x += skip;
 					// A run that would pass the row's right edge fails the whole read.
 					if ((long)written_x + len > Width)
 						return false;
